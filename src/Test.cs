@@ -1,0 +1,50 @@
+using System;
+using Newtonsoft.Json;
+
+namespace ToucanApi
+{
+    /// <summary>
+    /// Manual check: it opens the camera, reads details, sets binning, and times ten captures.
+    /// </summary>
+    class Test
+    {
+        static void Main(string[] args)
+        {
+            DoAsync();
+            // DoAsync is async void and cannot be awaited, so Main sleeps 15 s to keep the process
+            // alive while it runs.
+            System.Threading.Thread.Sleep(15000);
+        }
+
+        public static async void DoAsync()
+        {
+            Toucan tc = new Toucan();
+            await tc.initDevice("");
+            await tc.getCameraDetails("");
+            await tc.setExposureTime(200);
+            await tc.setYBinning(128);
+
+            int i=0;
+  
+            long totalC = DateTime.Now.Ticks/TimeSpan.TicksPerMillisecond;
+
+            while (i < 10)
+            {
+                 await tc.setExposureTime(i * 10);
+
+                 long start = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                 // The argument to getFrame is ignored; the exposure set just above is the one
+                 // that applies.
+                 var aaa = await tc.getFrame(i*20);
+                string json = JsonConvert.SerializeObject(aaa);
+                i++;
+                long end = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+                Console.WriteLine("diff = " + (end-start).ToString() + ", time = " + i.ToString());
+            }
+
+            long totalD = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            Console.WriteLine("total = " + (totalD - totalC).ToString());
+
+        }
+    }
+}
