@@ -379,6 +379,7 @@ namespace ToucanApi
             UInt32 numBytesRead = 0;
             byte[] buffer = new byte[65536];
             bool botm = false;
+            byte highByte = 0;
 
             Array.Clear(imageDetail.frameCell, 0, imageDetail.frameCell.Length);
             while (dataCounter < dataToRead)
@@ -407,14 +408,18 @@ namespace ToucanApi
                     return;
                 }
                 dataCounter = dataCounter + Convert.ToUInt32(dataRead);
-                // Pairs are formed only inside each block, so a block with an odd byte count would
-                // shift every pixel after it.
-                for (int j = 0; (j < blockToRead) && (indexer < imageDetail.frameCell.Length); j++)
+                // Only the bytes read are decoded; the high byte is kept, so a pixel may span two
+                // reads.
+                for (int j = 0; (j < dataRead) && (indexer < imageDetail.frameCell.Length); j++)
                 {
                     botm = (botm == true ? false : true);
-                    if ((j >= 1) & !botm)
+                    if (botm)
                     {
-                        int cellData = buffer[j - 1] << 8;
+                        highByte = buffer[j];
+                    }
+                    else
+                    {
+                        int cellData = highByte << 8;
                         cellData += buffer[j];
                         imageDetail.frameCell[indexer] = (ushort)cellData;
                         indexer++;

@@ -23,6 +23,12 @@ namespace FTD2XX_NET
         /// </summary>
         public static bool Unplugged = false;
 
+        /// <summary>
+        /// A test sets this to make each FIFO read return at most this many bytes, as a read that
+        /// times out part way does.
+        /// </summary>
+        public static uint FifoReadLimit = uint.MaxValue;
+
         private const string SERIAL = "FT0001";
 
         // One camera, shared by every instance: its FPGA registers, the register selected for a
@@ -179,7 +185,7 @@ namespace FTD2XX_NET
             }
             else
             {
-                numBytesRead = (uint)Math.Min(numBytesToRead, frame.Length - framePos);
+                numBytesRead = (uint)Math.Min(Math.Min(numBytesToRead, FifoReadLimit), frame.Length - framePos);
                 Array.Copy(frame, framePos, dataBuffer, 0, numBytesRead);
                 framePos += (int)numBytesRead;
             }

@@ -127,6 +127,19 @@ namespace ToucanApi.Tests
             await tc.getCameraDetails("");
             int[] frameCell = JObject.Parse((string)await tc.getFrame(0))["frameCell"].ToObject<int[]>();
             Assert.Equal(Enumerable.Range(0, 512 * 512).Select(i => i & 0xFFFF), frameCell);
+
+            // Partial reads of an odd byte count: only the bytes read are decoded, and a pixel's
+            // two bytes may fall in two reads.
+            FTDI.FifoReadLimit = 1001;
+            try
+            {
+                frameCell = JObject.Parse((string)await tc.getFrame(0))["frameCell"].ToObject<int[]>();
+            }
+            finally
+            {
+                FTDI.FifoReadLimit = uint.MaxValue;
+            }
+            Assert.Equal(Enumerable.Range(0, 512 * 512).Select(i => i & 0xFFFF), frameCell);
         }
 
         [Fact]
