@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 
 namespace ToucanApi
@@ -10,13 +11,11 @@ namespace ToucanApi
     {
         static void Main(string[] args)
         {
-            DoAsync();
-            // DoAsync is async void and cannot be awaited, so Main sleeps 15 s to keep the process
-            // alive while it runs.
-            System.Threading.Thread.Sleep(15000);
+            // Main waits for DoAsync, so the process ends only when the captures are done.
+            DoAsync().Wait();
         }
 
-        public static async void DoAsync()
+        public static async Task DoAsync()
         {
             Toucan tc = new Toucan();
             await tc.initDevice("");

@@ -38,8 +38,8 @@ namespace ToucanApi
         }
 
         /// <summary>
-        /// Returns the number of FTDI devices, or 0 if none; open failures are only logged, and the
-        /// UART setup below runs whether or not a port opened.
+        /// Returns the number of FTDI devices, or 0 if none or if the UART or the FIFO did not open;
+        /// the UART setup below runs whether or not a port opened.
         /// </summary>
         public async Task<object> initDevice(string param)
         {
@@ -102,7 +102,7 @@ namespace ToucanApi
             FtStatus = FtdiUART.SetTimeouts(5000, 0);
             FtStatus = FtdiFIFO.Purge(Constants.FT_PURGE_RX | Constants.FT_PURGE_TX);
             Console.WriteLine("FtdiDeviceCount = " + _ftdiDeviceCount.ToString());
-            return _ftdiDeviceCount;
+            return (isUARTFound && isFIFOFound) ? _ftdiDeviceCount : 0;
         }
 
         /// <summary>
@@ -168,9 +168,8 @@ namespace ToucanApi
             txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
             imageDetail.exposureTime = ints;
-            // The timeout is the raw register count, taken as milliseconds, plus the readout and
-            // transfer estimate; it truncates to uint above 32 bits.
-            imageDetail.timeout = calcMaxDelayPerFrameMs((uint)ints, 0);
+            // The timeout is the exposure in milliseconds plus the readout and transfer estimate.
+            imageDetail.timeout = calcMaxDelayPerFrameMs((uint)integrationTime, 0);
             return 0;
         }
 
@@ -552,15 +551,15 @@ namespace ToucanApi
             buffer[1] = (byte)(temp * 16);
             buffer[0] = (byte)(temp / 16);
             // A whole part of 128 or more is negative in two's complement, shown as "-(256 -
-            // value)".
+            // value)", one degree less and the fraction taken from 16 when there is a fraction.
             if (buffer[0] < 128)
             {
-                string realTemp = System.Convert.ToString(buffer[0]) + "." + System.Convert.ToString((buffer[1] / 16) * 625).PadLeft(2, '0').Substring(0, 2);
+                string realTemp = System.Convert.ToString(buffer[0]) + "." + System.Convert.ToString((buffer[1] / 16) * 625).PadLeft(4, '0').Substring(0, 2);
                 cameraInfo.pcbTemperature = realTemp;
             }
             else
             {
-                string realTemp = System.Convert.ToString("-" + (256 - buffer[0]).ToString()) + "." + System.Convert.ToString((16 - (buffer[1] / 16)) * 625).PadLeft(2, '0').Substring(0, 2);
+                string realTemp = System.Convert.ToString("-" + (256 - buffer[0] - (buffer[1] / 16 == 0 ? 0 : 1)).ToString()) + "." + System.Convert.ToString(((16 - (buffer[1] / 16)) % 16) * 625).PadLeft(4, '0').Substring(0, 2);
                 cameraInfo.pcbTemperature = realTemp;
             }
         }
@@ -708,12 +707,13 @@ namespace ToucanApi
             cByte[1] = ToucanApi.Constants.ACK_RXD;	// Ack
             errPacket[127] = 0;
 
-            // At most two passes, but every path inside ends with return or break, so the second
-            // pass never runs.
+            // At most two passes: a NACK reply code or a bad checksum on the first pass sends the
+            // packet again.
             while (_writeAttempts < 2)
             {
                 _txLength = (txText.Length + 1) / 3 + chkSumInt();
                 _rxLength = 0;
+                checksum = 0;
 
                 FtStatus = FtdiUART.Purge(Constants.FT_PURGE_RX | Constants.FT_PURGE_TX);
 
@@ -735,8 +735,6 @@ namespace ToucanApi
                         return errPacket;
                     }
                 }
-                // checksum is not reset in the loop, so a retry would carry over the first pass's
-                // value.
                 _txData[_txLength - 1] = checksum;
                 uint numBytesWritten = 0;
 
@@ -806,6 +804,10 @@ namespace ToucanApi
                     //  Return buffer.
                     return errPacket;
                 }
+                else if (((errPacket[_rxLength - 1 - chkSumInt()] != ToucanApi.Constants.ACK_RXD) || (errPacket[_rxLength - 1] != checksum)) && (++_writeAttempts < 2))
+                {
+                    continue;
+                }
                 // Check reply codes.
                 else if (errPacket[_rxLength - 1 - chkSumInt()] == ToucanApi.Constants.ETX_SER_TIMEOUT)  /* CY_SER_TIMEOUT */
                 {
@@ -863,8 +865,8 @@ namespace ToucanApi
         }
 
         /// <summary>
-        /// The argument is the raw exposure count, used as milliseconds; the fixed terms add row
-        /// shifts, reset per pixel, and 2 bytes per pixel at 8 MHz.
+        /// The argument is the exposure in milliseconds; the fixed terms add row shifts, reset per
+        /// pixel, and 2 bytes per pixel at 8 MHz.
         /// </summary>
         private uint calcMaxDelayPerFrameMs(uint exposureMs, uint addedDelayMs)
         {

@@ -16,14 +16,14 @@ namespace ToucanApi.Tests
     public class ToucanTests
     {
         [Fact]
-        public void TestRunTimesTenCapturesAndTheTotal()
+        public async Task TestRunTimesTenCapturesAndTheTotal()
         {
             StringWriter output = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(output);
             try
             {
-                Test.DoAsync();
+                await Test.DoAsync();
             }
             finally
             {
@@ -95,8 +95,8 @@ namespace ToucanApi.Tests
             Assert.Equal(8000000L, await tc.getExposureTime(""));
             JObject frame = JObject.Parse((string)await tc.getFrame(0));
             Assert.Equal(8000000L, (long)frame["exposureTime"]);
-            // The count as milliseconds, plus the readout and transfer of 512 x 512 pixels.
-            Assert.Equal(8000628L, (long)frame["timeout"]);
+            // 200 ms, plus the readout and transfer of 512 x 512 pixels.
+            Assert.Equal(828L, (long)frame["timeout"]);
         }
 
         [Fact]
