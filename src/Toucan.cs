@@ -551,7 +551,7 @@ namespace ToucanApi
             buffer[1] = (byte)(temp * 16);
             buffer[0] = (byte)(temp / 16);
             // A whole part of 128 or more is negative in two's complement, shown as "-(256 -
-            // value)", one degree less and the fraction taken from 16 when there is a fraction.
+            // value)" and "16 - fraction", one degree less when the fraction is not zero.
             if (buffer[0] < 128)
             {
                 string realTemp = System.Convert.ToString(buffer[0]) + "." + System.Convert.ToString((buffer[1] / 16) * 625).PadLeft(4, '0').Substring(0, 2);
