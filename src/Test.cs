@@ -25,7 +25,7 @@ namespace ToucanApi
 
             int i=0;
   
-            long totalC = DateTime.Now.Ticks/TimeSpan.TicksPerMillisecond;
+            long totalStart = DateTime.Now.Ticks/TimeSpan.TicksPerMillisecond;
 
             while (i < 10)
             {
@@ -34,15 +34,15 @@ namespace ToucanApi
                  long start = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                  // The argument to getFrame is ignored; the exposure set just above is the one
                  // that applies.
-                 var aaa = await tc.getFrame(i*20);
-                string json = JsonConvert.SerializeObject(aaa);
+                 var frame = await tc.getFrame(i*20);
+                string json = JsonConvert.SerializeObject(frame);
                 i++;
                 long end = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
                 Console.WriteLine("diff = " + (end-start).ToString() + ", time = " + i.ToString());
             }
 
-            long totalD = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
-            Console.WriteLine("total = " + (totalD - totalC).ToString());
+            long totalEnd = DateTime.Now.Ticks / TimeSpan.TicksPerMillisecond;
+            Console.WriteLine("total = " + (totalEnd - totalStart).ToString());
 
         }
     }
