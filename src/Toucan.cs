@@ -1,6 +1,5 @@
 using FTD2XX_NET;
 using System;
-using System.Dynamic;
 using System.Threading.Tasks;
 using ToucanApi.entity;
 using Newtonsoft.Json;
@@ -73,7 +72,7 @@ namespace ToucanApi
                 {
                     deviceSerials[i] = deviceList[i].SerialNumber;
 
-                    if (deviceSerials[i].ToString().EndsWith("A") && !isUARTFound)
+                    if (deviceSerials[i].EndsWith("A") && !isUARTFound)
                     {
                         FtStatus = FtdiUART.OpenBySerialNumber(deviceSerials[i]);
                         if (FtStatus == FTDI.FT_STATUS.FT_OK)
@@ -82,7 +81,7 @@ namespace ToucanApi
                         }
                         Console.WriteLine("FtStatus1A = " + FtStatus.ToString());
                     }
-                    else if (deviceSerials[i].ToString().EndsWith("B") && !isFIFOFound)
+                    else if (deviceSerials[i].EndsWith("B") && !isFIFOFound)
                     {
                         FtStatus = FtdiFIFO.OpenBySerialNumber(deviceSerials[i]);
                         if (FtStatus == FTDI.FT_STATUS.FT_OK)
@@ -384,7 +383,7 @@ namespace ToucanApi
             while (dataCounter < dataToRead)
             {
                 numBytesRead = dataToRead - dataCounter;
-                if (((uint)numBytesRead / buffer.Length) != 0)
+                if ((numBytesRead / buffer.Length) != 0)
                 {
                     blockToRead = (uint)buffer.Length;
                 }
@@ -406,7 +405,7 @@ namespace ToucanApi
                 {
                     return;
                 }
-                dataCounter = dataCounter + Convert.ToUInt32(dataRead);
+                dataCounter = dataCounter + dataRead;
                 // Only the bytes read are decoded; the high byte is kept, so a pixel may span two
                 // reads.
                 for (int j = 0; (j < dataRead) && (indexer < imageDetail.frameCell.Length); j++)
@@ -600,7 +599,7 @@ namespace ToucanApi
             TxPacket(i2cReadReg("04"), 0);
             buffer = TxPacket(i2cRead(), 1);
             buffer = TxPacket(i2cRead(), 1);
-            int val = (System.Convert.ToInt32(TECSetPoint) << 8) + (int)buffer[0];
+            int val = (TECSetPoint << 8) + buffer[0];
             cameraInfo.ccdTargetTemperature = ((val * TEC_DAC_gradient) + TEC_DAC_intercept).ToString("F");
         }
 
@@ -633,12 +632,11 @@ namespace ToucanApi
         {
             // Read-modify-write of one register bit; it returns the written value, or on a read
             // failure works on the error buffer.
-            int _bit = 0x01;
             byte[] buffer = new byte[ToucanApi.Constants.RX_BUF_LEN];
 
             TxPacket(i2cReadReg(reg), 0);
             buffer = TxPacket(i2cRead(), 1);
-            buffer[0] |= System.Convert.ToByte(_bit << bit);
+            buffer[0] |= System.Convert.ToByte(1 << bit);
             TxPacket(i2cWriteReg(reg, buffer[0].ToString("X").PadLeft(2, '0')), 0);
             return buffer[0];
         }
@@ -646,12 +644,11 @@ namespace ToucanApi
         // Clear a bit in the FPGA.  Bits are cleared for 0, and set for 1. As per TIMING_SETTINGS file....
         private byte resetFPGAregbit(int bit, string reg)
         {
-            int _bit = 0x01;
             byte[] buffer = new byte[ToucanApi.Constants.RX_BUF_LEN];
 
             TxPacket(i2cReadReg(reg), 0);
             buffer = TxPacket(i2cRead(), 1);
-            buffer[0] &= System.Convert.ToByte(0xFF ^ (_bit << bit));
+            buffer[0] &= System.Convert.ToByte(0xFF ^ (1 << bit));
             TxPacket(i2cWriteReg(reg, buffer[0].ToString("X").PadLeft(2, '0')), 0);
             return buffer[0];
         }
@@ -695,16 +692,13 @@ namespace ToucanApi
             // gives (11+1)/3 = 4 bytes, plus one checksum byte.
             int _txLength = (txText.Length + 1) / 3 + chkSumInt();  // Add chksum byte and to tx packets.
             byte[] _txData = new byte[_txLength];
-            byte[] cByte = new byte[2];
             byte[] rxCh = new byte[1];
-            byte[] errPacket = new byte[128];
+            byte[] errPacket = new byte[ToucanApi.Constants.RX_BUF_LEN];
 
             int _writeAttempts = 0;
             int _rxLength = 0;
             byte checksum = 0;
 
-            cByte[0] = ToucanApi.Constants.ACK_RXD;	// Ack
-            cByte[1] = ToucanApi.Constants.ACK_RXD;	// Ack
             errPacket[127] = 0;
 
             // At most two passes: a NACK reply code or a bad checksum on the first pass sends the
@@ -780,10 +774,6 @@ namespace ToucanApi
                             // Received bytes go into errPacket from index 0, so callers read data
                             // from buffer[0]; more than 127 bytes would overwrite the status slot.
                             errPacket[_rxLength] = rxCh[0];
-                            if (_rxLength < rxLen)
-                            {
-                                errPacket[_rxLength] = rxCh[0];
-                            }
                             _rxLength++;
                         }
                     }
