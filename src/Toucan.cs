@@ -374,22 +374,22 @@ namespace ToucanApi
             UInt32 dataRead = 0;
             UInt32 dataCounter = 0;
             UInt32 indexer = 0;
-            UInt32 numBytesRead = 0;
+            UInt32 bytesLeft = 0;
             byte[] buffer = new byte[65536];
-            bool botm = false;
+            bool isHighByte = false;
             byte highByte = 0;
 
             Array.Clear(imageDetail.frameCell, 0, imageDetail.frameCell.Length);
             while (dataCounter < dataToRead)
             {
-                numBytesRead = dataToRead - dataCounter;
-                if ((numBytesRead / buffer.Length) != 0)
+                bytesLeft = dataToRead - dataCounter;
+                if ((bytesLeft / buffer.Length) != 0)
                 {
                     blockToRead = (uint)buffer.Length;
                 }
                 else
                 {
-                    blockToRead = numBytesRead;
+                    blockToRead = bytesLeft;
                 }
                 FtStatus = FtdiFIFO.SetTimeouts(Convert.ToUInt32(imageDetail.timeout), 0);
                 FtStatus = FtdiFIFO.Read(buffer, blockToRead, ref dataRead);
@@ -410,8 +410,8 @@ namespace ToucanApi
                 // reads.
                 for (int j = 0; (j < dataRead) && (indexer < imageDetail.frameCell.Length); j++)
                 {
-                    botm = (botm == true ? false : true);
-                    if (botm)
+                    isHighByte = !isHighByte;
+                    if (isHighByte)
                     {
                         highByte = buffer[j];
                     }
