@@ -143,28 +143,28 @@ namespace ToucanApi
             Int64 ints = Convert.ToInt64(integrationTime * Constants.EXP_SCALE);
 
             string byteVal = "ED";
-            byte txStr = (byte)(ints >> 32);
-            string txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            byte txByte = (byte)(ints >> 32);
+            string txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
 
             byteVal = "EE";
-            txStr = (byte)(ints >> 24);
-            txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            txByte = (byte)(ints >> 24);
+            txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
 
             byteVal = "EF";
-            txStr = (byte)(ints >> 16);
-            txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            txByte = (byte)(ints >> 16);
+            txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
 
             byteVal = "F0";
-            txStr = (byte)(ints >> 8);
-            txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            txByte = (byte)(ints >> 8);
+            txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
 
             byteVal = "F1";
-            txStr = (byte)ints;
-            txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            txByte = (byte)ints;
+            txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
             imageDetail.exposureTime = ints;
             // The timeout is the exposure in milliseconds plus the readout and transfer estimate.
@@ -178,8 +178,8 @@ namespace ToucanApi
             resetFPGAregbit(2, "D2");
 
             string byteVal = "A2";
-            byte txStr = (byte)binValue;  // Unbinned.
-            string txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            byte txByte = (byte)binValue;  // Unbinned.
+            string txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             Console.WriteLine("setYBinning = " + txText);
             TxPacket(txText, 0);
             // Reading back recomputes yDim, which sets the frame size for the next capture.
@@ -190,8 +190,8 @@ namespace ToucanApi
         private void resetBufferOfFrame()
         {
             string byteVal = "A2";
-            byte txStr = (byte)imageDetail.yDim;  // Unbinned.
-            string txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            byte txByte = (byte)imageDetail.yDim;  // Unbinned.
+            string txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             TxPacket(txText, 0);
 
             byte[] buffer = new byte[ToucanApi.Constants.RX_BUF_LEN];
@@ -204,8 +204,8 @@ namespace ToucanApi
         public async Task<object> setXBinning(int binValue)
         {
             string byteVal = "A1";
-            byte txStr = (byte)binValue;  // Unbinned.
-            string txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            byte txByte = (byte)binValue;  // Unbinned.
+            string txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
             Console.WriteLine("setXBinning = " + txText);
             TxPacket(txText, 0);
             getXDim();
@@ -246,15 +246,15 @@ namespace ToucanApi
             int _tecSetCnt = (int)((temperature - TEC_DAC_intercept) / TEC_DAC_gradient);
             Console.WriteLine("temperature = " + temperature.ToString() + ", _tecSetCnt = " + _tecSetCnt.ToString() + ", TEC_DAC_intercept=" + TEC_DAC_intercept.ToString() + ", TEC_DAC_gradient=" + TEC_DAC_gradient.ToString());
             string byteVal = "03";
-            byte txStr = (byte)(_tecSetCnt >> 8);
-            string txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            byte txByte = (byte)(_tecSetCnt >> 8);
+            string txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
 
             TxPacket(txText, 0);
 
 
             byteVal = "04";
-            txStr = (byte)_tecSetCnt;
-            txText = i2cWriteReg(byteVal, txStr.ToString("X").PadLeft(2, '0'));
+            txByte = (byte)_tecSetCnt;
+            txText = i2cWriteReg(byteVal, txByte.ToString("X").PadLeft(2, '0'));
 
             TxPacket(txText, 0);
 
